@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.IO;
 using System.Net;
 using System.Net.Mail;
@@ -8,9 +9,12 @@ using System.Text;
 using System.Collections;
 using System.Collections.Generic;
 using System.Xml;
-using ALVOVIK2CRS;
-using ALVOVIK2CRS.GarletorVenues;
-using ALVOVIK2CRS.GarletorRoomType;
+using SPMS2CRS;
+using GarletorDB = SPMS2CRS.SdlDB;
+using GarletorReservation = SPMS2CRS.SdlReservation;
+using GarletorContact = SPMS2CRS.SdlContact;
+using APIVenue = SPMS2CRS.SdlVenues.APIVenue;
+using RoomInfo = SPMS2CRS.SdlRoomType.RoomInfo;
 
 namespace WEB2APIExpediaReceive
 {
@@ -36,8 +40,8 @@ namespace WEB2APIExpediaReceive
 
         #region "Constants"
 
-        private static string mBookingRetrieval = "https://services.expediapartnercentral.com/eqc/br";
-        private static string mBookingConfirmation = "https://services.expediapartnercentral.com/eqc/bc";
+        private static string mBookingRetrieval = ConfigurationManager.AppSettings["ExpediaBookingRetrieval"] ?? "https://services.expediapartnercentral.com/eqc/br";
+        private static string mBookingConfirmation = ConfigurationManager.AppSettings["ExpediaBookingConfirmation"] ?? "https://services.expediapartnercentral.com/eqc/bc";
 
         #endregion
 

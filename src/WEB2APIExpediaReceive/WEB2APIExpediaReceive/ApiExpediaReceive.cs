@@ -72,7 +72,7 @@ namespace WEB2APIExpediaReceive
             try
             {
                 // Get all the venues that have Expedia hotel codes and Expedia credentials
-                List<SdlVenues.APIVenue> lVenueList = SdlVenues.loadAPIVenues("WHERE VenueID IN (SELECT VenueID FROM SdRoomTypes (NOLOCK) WHERE ExpediaHotelCode IS NOT NULL AND ExpediaHotelCode <> '?') AND ExpediaUserName IS NOT NULL AND ExpediaPassword IS NOT NULL");
+                List<SdlVenues.APIVenue> lVenueList = SdlVenues.loadAPIVenues("WHERE VenueID IN (SELECT VenueID FROM SdRoomTypes WHERE ExpediaHotelCode IS NOT NULL AND ExpediaHotelCode <> '?') AND ExpediaUserName IS NOT NULL AND ExpediaPassword IS NOT NULL");
                 if (lVenueList != null)
                 {
                     foreach (SdlVenues.APIVenue lVenue in lVenueList)
