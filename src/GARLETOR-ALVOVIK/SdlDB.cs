@@ -92,7 +92,7 @@ namespace SPMS2CRS
 
         public static void APIWriteLog(int pVenueID, Exception pException, LogType pLogType)
         {
-            WriteLog(pException.ToString(), pVenueID, pLogType);
+            WriteLog(pException, pVenueID, pLogType);
         }
 
         #endregion
