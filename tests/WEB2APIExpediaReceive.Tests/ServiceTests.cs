@@ -240,11 +240,11 @@ namespace WEB2APIExpediaReceive.Tests
         public void NoFreeRoomFailsTheSaveUnconfirmed_AndTheLogDropsTheGuestsOwnCard()
         {
             venue(901);
-            booking("T7", "Book", 901, roomStay("STE", 2, 1, 120, "Anna Berg"));
+            booking("T7", "Book", 901, roomStay("STE", 2, 1, 120, "Anna Berg"), roomStay("STE", 1, 1, 95, "Bo Berg"));
             poll();
 
             Assert.Equal("", reservations("T7", "Row_ReservationID"));
-            Assert.Equal("1", sql("SELECT COUNT(*) FROM SdLog WHERE VenueID = 901 AND LogText LIKE '%Web Ref # : T7%Reason : No room specified.%'"));
+            Assert.Equal("2", sql("SELECT COUNT(*) FROM SdLog WHERE VenueID = 901 AND LogText LIKE '%Web Ref # : T7%Reason : No room specified.%'"));
             Assert.Equal("1", sql("SELECT COUNT(*) FROM SdLog WHERE VenueID = 901 AND LogText LIKE '%<Booking id=\"T7\"%'"));
             Assert.Equal("0", sql("SELECT COUNT(*) FROM SdLog WHERE VenueID = 901 AND LogText LIKE '%4111222233334444%'"));
             Thread.Sleep(500);

@@ -179,10 +179,9 @@ namespace WEB2APIExpediaReceive
                     bookingStr = responseText.Substring(startPos, endPos - startPos) + "</Booking>";
                     if (!string.IsNullOrEmpty(bookingStr))
                     {
-                        if (bookingStr.Contains("<PaymentCard "))
+                        for (int cardStartPos = bookingStr.IndexOf("<PaymentCard "); cardStartPos >= 0; cardStartPos = bookingStr.IndexOf("<PaymentCard ", cardStartPos + 1))
                         {
-                            int cardStartPos = bookingStr.IndexOf("<PaymentCard ");
-                            int cardEndPos = bookingStr.IndexOf("</PaymentCard>");
+                            int cardEndPos = bookingStr.IndexOf("</PaymentCard>", cardStartPos);
                             if (cardEndPos - cardStartPos > 0)
                             {
                                 string cardStr = bookingStr.Substring(cardStartPos, cardEndPos - cardStartPos) + "</PaymentCard>";
