@@ -149,7 +149,10 @@ namespace WEB2APIExpediaReceive.Tests
         {
             venue(901);
             booking("T2", "Book", 901, roomStay("DBL", 2, 2, 120), roomStay("SGL", 1, 2, 95));
+            booking("T2X", "Book", 901, roomStay("DBL", 2, 2, 120), roomStay("DBL", 2, 2, 120).Replace("<GuestCount adult=\"2\"/>", ""));
             poll();
+
+            Assert.Equal("", reservations("T2X", "Row_ReservationID"));// a booking with a room that can't be read takes none of its rooms, and the others go on
 
             Assert.Equal("9011|9011|2|2027-03-10|2027-03-12|90.00|240.00|1, 9012|9013|1|2027-03-10|2027-03-12|95.00|190.00|1",
                 reservations("T2", "ProductTypeID, ProductID, Adults, DateArrival, DateDeparture, PricePerDayUnit, AccommodationTotal, IsActive"));

@@ -201,235 +201,244 @@ namespace WEB2APIExpediaReceive
                 }
                 foreach (string processText in bookingsToProcess)
                 {
-                    xmlDocument = new XmlDocument();
-                    xmlDocument.LoadXml(processText.Replace("&", "&amp;"));
-                    string bookingType = GetNodeNotNull(xmlDocument.SelectSingleNode("Booking/@type"));
-                    int roomStays = xmlDocument.SelectNodes("Booking/RoomStay").Count;
-                    string bookingID = GetNodeNotNull(xmlDocument.SelectSingleNode("Booking/@id"));
-                    if (string.IsNullOrEmpty(bookingID))
+                    int firstResIndex = newResArray.Count;
+                    try
                     {
-                        newRes = new GarletorReservation();
-                        string sendError = "";
-                        string additionalText = "";
+                        xmlDocument = new XmlDocument();
+                        xmlDocument.LoadXml(processText.Replace("&", "&amp;"));
+                        string bookingType = GetNodeNotNull(xmlDocument.SelectSingleNode("Booking/@type"));
+                        int roomStays = xmlDocument.SelectNodes("Booking/RoomStay").Count;
+                        string bookingID = GetNodeNotNull(xmlDocument.SelectSingleNode("Booking/@id"));
                         if (string.IsNullOrEmpty(bookingID))
                         {
-                            sendError += "\nNo reservation number specified.";
-                        }
-                        additionalText += "\n\nThe reason for this was :" + sendError;
-                        sendUndownloadable(pVenue, newRes.WebResNumber, additionalText, pHotelCode);
-                        newRes.Adults = -2;
-                        newResArray.Add(newRes);
-                        continue;
-                    }
-                    if (bookingType.Contains("Cancel"))
-                    {
-                        try
-                        {
                             newRes = new GarletorReservation();
-                            newRes.WebResNumber = bookingID;
-                            newRes.HotelCode = pHotelCode;
-                            newRes.ReservationStatus = bookingType;
-                            newResArray.Add(newRes);
-                        }
-                        catch (Exception err)
-                        {
-                            GarletorDB.WriteLog("Could not load cancelled reservation! " + err.Message, pVenue.VenueID, GarletorDB.LogType.InternationalAPI);
-                        }
-                        continue;
-                    }
-                    for (int i = 0; i < roomStays; i++)
-                    {
-                        newRes = new GarletorReservation();
-                        newRes.addContact(new GarletorContact());
-                        newRes.HotelCode = pHotelCode;
-                        newRes.WebResNumber = bookingID;
-                        newRes.ReservationStatus = bookingType;
-                        bookings = xmlDocument.GetElementsByTagName("RoomStay");
-                        XmlDocument listXmlDocument = new XmlDocument();
-                        listXmlDocument.LoadXml(bookings[i].OuterXml);
-                        string roomCode = GetNodeNotNull(listXmlDocument.SelectSingleNode("RoomStay/@roomTypeID"));
-                        string ratePlanID = GetNodeNotNull(listXmlDocument.SelectSingleNode("RoomStay/@ratePlanID"));
-                        if (roomStays <= 0 || bookings == null || bookings.Count <= 0 || bookings[i] == null || bookings[i].Attributes == null || string.IsNullOrEmpty(roomCode))
-                        {
                             string sendError = "";
                             string additionalText = "";
-                            if (bookings == null || bookings.Count <= 0 || bookings[i] == null || bookings[i].Attributes == null)
+                            if (string.IsNullOrEmpty(bookingID))
                             {
-                                sendError += "\nNo RoomStays specified.";
-                            }
-                            if (string.IsNullOrEmpty(roomCode))
-                            {
-                                sendError += "\nNo room code specified.";
-                            }
-                            if (roomStays <= 0)
-                            {
-                                sendError += "\nNo RoomStays specified.";
+                                sendError += "\nNo reservation number specified.";
                             }
                             additionalText += "\n\nThe reason for this was :" + sendError;
                             sendUndownloadable(pVenue, newRes.WebResNumber, additionalText, pHotelCode);
+                            newRes.Adults = -2;
+                            newResArray.Add(newRes);
                             continue;
                         }
-                        newRes.ChannelID = (int)GarletorDB.ChannelID.Expedia;
-                        for (int r = 0; r < pRoomInfos.Count; r++)
+                        if (bookingType.Contains("Cancel"))
                         {
-                            if (pRoomInfos[r].HotelCode == pHotelCode && pRoomInfos[r].RoomCode == roomCode)
+                            try
                             {
-                                newRes.ProductTypeID = pRoomInfos[r].ProductTypeID;
+                                newRes = new GarletorReservation();
+                                newRes.WebResNumber = bookingID;
+                                newRes.HotelCode = pHotelCode;
+                                newRes.ReservationStatus = bookingType;
+                                newResArray.Add(newRes);
                             }
-                        }
-                        newRes.Adults = Convert.ToInt16(GetNodeNotNull(listXmlDocument.SelectSingleNode("RoomStay/GuestCount/@adult")));
-
-                        newRes.DateArrival = DateTime.ParseExact(GetNodeNotNull(listXmlDocument.SelectSingleNode("RoomStay/StayDate/@arrival")), "yyyy-MM-dd", null);
-                        newRes.DateDeparture = DateTime.ParseExact(GetNodeNotNull(listXmlDocument.SelectSingleNode("RoomStay/StayDate/@departure")), "yyyy-MM-dd", null);
-                        int numNights = (newRes.DateDeparture - newRes.DateArrival).Days;
-
-                        XmlNodeList nodes = listXmlDocument.SelectNodes("RoomStay/PerDayRates/PerDayRate");
-                        XmlNodeList perDayRates = nodes;
-                        SdhRate.RateValues[] rateValues = null;
-                        try
-                        {
-                            if (!string.IsNullOrEmpty(ratePlanID))
+                            catch (Exception err)
                             {
-                                newRes.RateNameID = SdhRate.getRateNameID(pVenue.VenueID, ratePlanID, newRes.ProductTypeID, GarletorDB.ChannelID.Expedia);
+                                GarletorDB.WriteLog("Could not load cancelled reservation! " + err.Message, pVenue.VenueID, GarletorDB.LogType.InternationalAPI);
                             }
-                            if (newRes.RateNameID > 0)
+                            continue;
+                        }
+                        for (int i = 0; i < roomStays; i++)
+                        {
+                            newRes = new GarletorReservation();
+                            newRes.addContact(new GarletorContact());
+                            newRes.HotelCode = pHotelCode;
+                            newRes.WebResNumber = bookingID;
+                            newRes.ReservationStatus = bookingType;
+                            bookings = xmlDocument.GetElementsByTagName("RoomStay");
+                            XmlDocument listXmlDocument = new XmlDocument();
+                            listXmlDocument.LoadXml(bookings[i].OuterXml);
+                            string roomCode = GetNodeNotNull(listXmlDocument.SelectSingleNode("RoomStay/@roomTypeID"));
+                            string ratePlanID = GetNodeNotNull(listXmlDocument.SelectSingleNode("RoomStay/@ratePlanID"));
+                            if (roomStays <= 0 || bookings == null || bookings.Count <= 0 || bookings[i] == null || bookings[i].Attributes == null || string.IsNullOrEmpty(roomCode))
                             {
-                                rateValues = SdhRate.getPackageExtras(pVenue.VenueID, newRes.RateNameID, DateTime.Now);
-                            }
-                        }
-                        catch (Exception err)
-                        {
-                            GarletorDB.APIWriteLog(pVenue.VenueID, err, GarletorDB.LogType.InternationalAPI);
-                        }
-
-                        for (int x = 0; x < numNights; x++)
-                        {
-                            rateInfo rate = new rateInfo();
-                            rate.EffectiveDate = DateTime.ParseExact(GetNodeNotNull(perDayRates[x].SelectSingleNode("@stayDate")), "yyyy-MM-dd", null);
-                            rate.AmountAfterTax = Convert.ToDecimal(GetNodeNotNull(perDayRates[x].SelectSingleNode("@baseRate")));
-
-                            SdhRate.getExtraProductAmounts(rateValues, ref newRes, ref rate);
-
-                            newRes.RateDetails.Add(rate);
-
-                            if (newRes.PricePerDayUnit <= 0)
-                            {
-                                newRes.PricePerDayUnit = rate.AmountAfterTax == 0 ? rate.AmountBeforeTax : rate.AmountAfterTax;
-                            }
-                        }
-
-                        try
-                        {
-                            newRes.AccommodationTotal = Convert.ToDecimal(listXmlDocument.SelectSingleNode("RoomStay/Total/@amountAfterTaxes") == null ? "0" : listXmlDocument.SelectSingleNode("RoomStay/Total/@amountAfterTaxes").Value ?? "0");
-                            newRes.DepositTotal = 0;
-                        }
-                        catch (Exception err)
-                        {
-                            GarletorDB.APIWriteLog(pVenue.VenueID, err, GarletorDB.LogType.InternationalAPI);
-                        }
-
-                        newRes.Remarks = "";
-                        try
-                        {
-                            foreach (XmlNode node in xmlDocument.SelectNodes("Booking/SpecialRequest"))
-                            {
-                                if (node != null && !string.IsNullOrEmpty(node.InnerText))
+                                string sendError = "";
+                                string additionalText = "";
+                                if (bookings == null || bookings.Count <= 0 || bookings[i] == null || bookings[i].Attributes == null)
                                 {
-                                    newRes.Remarks += node.InnerText + "\n";
+                                    sendError += "\nNo RoomStays specified.";
+                                }
+                                if (string.IsNullOrEmpty(roomCode))
+                                {
+                                    sendError += "\nNo room code specified.";
+                                }
+                                if (roomStays <= 0)
+                                {
+                                    sendError += "\nNo RoomStays specified.";
+                                }
+                                additionalText += "\n\nThe reason for this was :" + sendError;
+                                sendUndownloadable(pVenue, newRes.WebResNumber, additionalText, pHotelCode);
+                                continue;
+                            }
+                            newRes.ChannelID = (int)GarletorDB.ChannelID.Expedia;
+                            for (int r = 0; r < pRoomInfos.Count; r++)
+                            {
+                                if (pRoomInfos[r].HotelCode == pHotelCode && pRoomInfos[r].RoomCode == roomCode)
+                                {
+                                    newRes.ProductTypeID = pRoomInfos[r].ProductTypeID;
                                 }
                             }
-                            string accNum = GetNodeNotNull(listXmlDocument.SelectSingleNode("RoomStay/PaymentCard/@cardNumber"));
-                            string accName = GetNodeNotNull(listXmlDocument.SelectSingleNode("RoomStay/PaymentCard/CardHolder/@name"));
-                            if (!string.IsNullOrEmpty(accNum) && !string.IsNullOrEmpty(accName) && accName == "Expedia VirtualCard")
+                            newRes.Adults = Convert.ToInt16(GetNodeNotNull(listXmlDocument.SelectSingleNode("RoomStay/GuestCount/@adult")));
+
+                            newRes.DateArrival = DateTime.ParseExact(GetNodeNotNull(listXmlDocument.SelectSingleNode("RoomStay/StayDate/@arrival")), "yyyy-MM-dd", null);
+                            newRes.DateDeparture = DateTime.ParseExact(GetNodeNotNull(listXmlDocument.SelectSingleNode("RoomStay/StayDate/@departure")), "yyyy-MM-dd", null);
+                            int numNights = (newRes.DateDeparture - newRes.DateArrival).Days;
+
+                            XmlNodeList nodes = listXmlDocument.SelectNodes("RoomStay/PerDayRates/PerDayRate");
+                            XmlNodeList perDayRates = nodes;
+                            SdhRate.RateValues[] rateValues = null;
+                            try
                             {
-                                newRes.Remarks += "Virtual Card Details:\n";
-                                accNum = GetNodeNotNull(listXmlDocument.SelectSingleNode("RoomStay/PaymentCard/@cardCode"));
-                                if (accNum != "")
+                                if (!string.IsNullOrEmpty(ratePlanID))
                                 {
-                                    newRes.Remarks += "Card Type - " + getCardType(accNum) + "\n";
+                                    newRes.RateNameID = SdhRate.getRateNameID(pVenue.VenueID, ratePlanID, newRes.ProductTypeID, GarletorDB.ChannelID.Expedia);
                                 }
-                                accNum = GetNodeNotNull(listXmlDocument.SelectSingleNode("RoomStay/PaymentCard/@cardNumber"));
-                                if (accNum != "")
+                                if (newRes.RateNameID > 0)
                                 {
-                                    newRes.Remarks += "Card Number - " + accNum + "\n";
-                                }
-                                accNum = GetNodeNotNull(listXmlDocument.SelectSingleNode("RoomStay/PaymentCard/@expireDate"));
-                                if (accNum != "")
-                                {
-                                    newRes.Remarks += "Expire Date - " + accNum + "\n";
-                                }
-                                newRes.Remarks += "Card Holder Details:\n";
-                                newRes.Remarks += "Name - " + accName + "\n";
-                                accNum = GetNodeNotNull(listXmlDocument.SelectSingleNode("RoomStay/PaymentCard/CardHolder/@address"));
-                                if (accNum != "")
-                                {
-                                    newRes.Remarks += "Address - " + accNum + "\n";
-                                }
-                                accNum = GetNodeNotNull(listXmlDocument.SelectSingleNode("RoomStay/PaymentCard/CardHolder/@city"));
-                                if (accNum != "")
-                                {
-                                    newRes.Remarks += "City - " + accNum + "\n";
-                                }
-                                accNum = GetNodeNotNull(listXmlDocument.SelectSingleNode("RoomStay/PaymentCard/CardHolder/@stateProv"));
-                                if (accNum != "")
-                                {
-                                    newRes.Remarks += "StateProv - " + accNum + "\n";
-                                }
-                                accNum = GetNodeNotNull(listXmlDocument.SelectSingleNode("RoomStay/PaymentCard/CardHolder/@country"));
-                                newRes.Remarks += "Country - " + accNum + "\n";
-                                accNum = GetNodeNotNull(listXmlDocument.SelectSingleNode("RoomStay/PaymentCard/CardHolder/@postalCode"));
-                                if (accNum != "")
-                                {
-                                    newRes.Remarks += "PostalCode - " + accNum + "\n";
+                                    rateValues = SdhRate.getPackageExtras(pVenue.VenueID, newRes.RateNameID, DateTime.Now);
                                 }
                             }
-                        }
-                        catch (Exception err)
-                        {
-                            GarletorDB.APIWriteLog(pVenue.VenueID, err, GarletorDB.LogType.InternationalAPI);
-                        }
+                            catch (Exception err)
+                            {
+                                GarletorDB.APIWriteLog(pVenue.VenueID, err, GarletorDB.LogType.InternationalAPI);
+                            }
 
-                        if (xmlDocument.SelectNodes("Booking/PrimaryGuest/Name/@givenName") != null)
-                        {
-                            newRes.Contacts[0].FirstName = GetNodeNotNull(xmlDocument.SelectSingleNode("Booking/PrimaryGuest/Name/@givenName"));
-                        }
-                        newRes.Contacts[0].LastName = "Unspecified";
-                        if (xmlDocument.SelectNodes("Booking/PrimaryGuest/Name/@surname") != null)
-                        {
-                            newRes.Contacts[0].LastName = GetNodeNotNull(xmlDocument.SelectSingleNode("Booking/PrimaryGuest/Name/@surname"));
-                        }
-                        newRes.Contacts[0].LastName = GarletorReservation.SetLastName(newRes.Contacts[0].FirstName, newRes.Contacts[0].LastName);
-                        newRes.Contacts[0].Cell = "";
-                        if (xmlDocument.SelectNodes("Booking/PrimaryGuest/Phone/@countryCode") != null)
-                        {
-                            newRes.Contacts[0].Cell += GetNodeNotNull(xmlDocument.SelectSingleNode("Booking/PrimaryGuest/Phone/@countryCode"));
-                        }
+                            for (int x = 0; x < numNights; x++)
+                            {
+                                rateInfo rate = new rateInfo();
+                                rate.EffectiveDate = DateTime.ParseExact(GetNodeNotNull(perDayRates[x].SelectSingleNode("@stayDate")), "yyyy-MM-dd", null);
+                                rate.AmountAfterTax = Convert.ToDecimal(GetNodeNotNull(perDayRates[x].SelectSingleNode("@baseRate")));
 
-                        if (xmlDocument.SelectNodes("Booking/PrimaryGuest/Phone/@cityAreaCode") != null)
-                        {
-                            newRes.Contacts[0].Cell += GetNodeNotNull(xmlDocument.SelectSingleNode("Booking/PrimaryGuest/Phone/@cityAreaCode"));
-                        }
-                        if (xmlDocument.SelectNodes("Booking/PrimaryGuest/Phone/@number") != null)
-                        {
-                            newRes.Contacts[0].Cell += GetNodeNotNull(xmlDocument.SelectSingleNode("Booking/PrimaryGuest/Phone/@number"));
-                        }
+                                SdhRate.getExtraProductAmounts(rateValues, ref newRes, ref rate);
 
-                        XmlNode emailnode = xmlDocument.SelectSingleNode("Booking/PrimaryGuest/Email");
-                        if (emailnode != null)
-                        {
-                            newRes.Contacts[0].Email = emailnode.InnerText ?? "";
-                        }
+                                newRes.RateDetails.Add(rate);
 
-                        newRes.InternationalGroundHandler = "Expedia";
-                        if (string.IsNullOrEmpty(newRes.BookedByName))
-                        {
-                            newRes.BookedByName = newRes.InternationalGroundHandler;
+                                if (newRes.PricePerDayUnit <= 0)
+                                {
+                                    newRes.PricePerDayUnit = rate.AmountAfterTax == 0 ? rate.AmountBeforeTax : rate.AmountAfterTax;
+                                }
+                            }
+
+                            try
+                            {
+                                newRes.AccommodationTotal = Convert.ToDecimal(listXmlDocument.SelectSingleNode("RoomStay/Total/@amountAfterTaxes") == null ? "0" : listXmlDocument.SelectSingleNode("RoomStay/Total/@amountAfterTaxes").Value ?? "0");
+                                newRes.DepositTotal = 0;
+                            }
+                            catch (Exception err)
+                            {
+                                GarletorDB.APIWriteLog(pVenue.VenueID, err, GarletorDB.LogType.InternationalAPI);
+                            }
+
+                            newRes.Remarks = "";
+                            try
+                            {
+                                foreach (XmlNode node in xmlDocument.SelectNodes("Booking/SpecialRequest"))
+                                {
+                                    if (node != null && !string.IsNullOrEmpty(node.InnerText))
+                                    {
+                                        newRes.Remarks += node.InnerText + "\n";
+                                    }
+                                }
+                                string accNum = GetNodeNotNull(listXmlDocument.SelectSingleNode("RoomStay/PaymentCard/@cardNumber"));
+                                string accName = GetNodeNotNull(listXmlDocument.SelectSingleNode("RoomStay/PaymentCard/CardHolder/@name"));
+                                if (!string.IsNullOrEmpty(accNum) && !string.IsNullOrEmpty(accName) && accName == "Expedia VirtualCard")
+                                {
+                                    newRes.Remarks += "Virtual Card Details:\n";
+                                    accNum = GetNodeNotNull(listXmlDocument.SelectSingleNode("RoomStay/PaymentCard/@cardCode"));
+                                    if (accNum != "")
+                                    {
+                                        newRes.Remarks += "Card Type - " + getCardType(accNum) + "\n";
+                                    }
+                                    accNum = GetNodeNotNull(listXmlDocument.SelectSingleNode("RoomStay/PaymentCard/@cardNumber"));
+                                    if (accNum != "")
+                                    {
+                                        newRes.Remarks += "Card Number - " + accNum + "\n";
+                                    }
+                                    accNum = GetNodeNotNull(listXmlDocument.SelectSingleNode("RoomStay/PaymentCard/@expireDate"));
+                                    if (accNum != "")
+                                    {
+                                        newRes.Remarks += "Expire Date - " + accNum + "\n";
+                                    }
+                                    newRes.Remarks += "Card Holder Details:\n";
+                                    newRes.Remarks += "Name - " + accName + "\n";
+                                    accNum = GetNodeNotNull(listXmlDocument.SelectSingleNode("RoomStay/PaymentCard/CardHolder/@address"));
+                                    if (accNum != "")
+                                    {
+                                        newRes.Remarks += "Address - " + accNum + "\n";
+                                    }
+                                    accNum = GetNodeNotNull(listXmlDocument.SelectSingleNode("RoomStay/PaymentCard/CardHolder/@city"));
+                                    if (accNum != "")
+                                    {
+                                        newRes.Remarks += "City - " + accNum + "\n";
+                                    }
+                                    accNum = GetNodeNotNull(listXmlDocument.SelectSingleNode("RoomStay/PaymentCard/CardHolder/@stateProv"));
+                                    if (accNum != "")
+                                    {
+                                        newRes.Remarks += "StateProv - " + accNum + "\n";
+                                    }
+                                    accNum = GetNodeNotNull(listXmlDocument.SelectSingleNode("RoomStay/PaymentCard/CardHolder/@country"));
+                                    newRes.Remarks += "Country - " + accNum + "\n";
+                                    accNum = GetNodeNotNull(listXmlDocument.SelectSingleNode("RoomStay/PaymentCard/CardHolder/@postalCode"));
+                                    if (accNum != "")
+                                    {
+                                        newRes.Remarks += "PostalCode - " + accNum + "\n";
+                                    }
+                                }
+                            }
+                            catch (Exception err)
+                            {
+                                GarletorDB.APIWriteLog(pVenue.VenueID, err, GarletorDB.LogType.InternationalAPI);
+                            }
+
+                            if (xmlDocument.SelectNodes("Booking/PrimaryGuest/Name/@givenName") != null)
+                            {
+                                newRes.Contacts[0].FirstName = GetNodeNotNull(xmlDocument.SelectSingleNode("Booking/PrimaryGuest/Name/@givenName"));
+                            }
+                            newRes.Contacts[0].LastName = "Unspecified";
+                            if (xmlDocument.SelectNodes("Booking/PrimaryGuest/Name/@surname") != null)
+                            {
+                                newRes.Contacts[0].LastName = GetNodeNotNull(xmlDocument.SelectSingleNode("Booking/PrimaryGuest/Name/@surname"));
+                            }
+                            newRes.Contacts[0].LastName = GarletorReservation.SetLastName(newRes.Contacts[0].FirstName, newRes.Contacts[0].LastName);
+                            newRes.Contacts[0].Cell = "";
+                            if (xmlDocument.SelectNodes("Booking/PrimaryGuest/Phone/@countryCode") != null)
+                            {
+                                newRes.Contacts[0].Cell += GetNodeNotNull(xmlDocument.SelectSingleNode("Booking/PrimaryGuest/Phone/@countryCode"));
+                            }
+
+                            if (xmlDocument.SelectNodes("Booking/PrimaryGuest/Phone/@cityAreaCode") != null)
+                            {
+                                newRes.Contacts[0].Cell += GetNodeNotNull(xmlDocument.SelectSingleNode("Booking/PrimaryGuest/Phone/@cityAreaCode"));
+                            }
+                            if (xmlDocument.SelectNodes("Booking/PrimaryGuest/Phone/@number") != null)
+                            {
+                                newRes.Contacts[0].Cell += GetNodeNotNull(xmlDocument.SelectSingleNode("Booking/PrimaryGuest/Phone/@number"));
+                            }
+
+                            XmlNode emailnode = xmlDocument.SelectSingleNode("Booking/PrimaryGuest/Email");
+                            if (emailnode != null)
+                            {
+                                newRes.Contacts[0].Email = emailnode.InnerText ?? "";
+                            }
+
+                            newRes.InternationalGroundHandler = "Expedia";
+                            if (string.IsNullOrEmpty(newRes.BookedByName))
+                            {
+                                newRes.BookedByName = newRes.InternationalGroundHandler;
+                            }
+                            newRes.VenueID = pVenue.VenueID;
+                            if (checkResInfo(newRes, pVenue, roomCode, pHotelCode))
+                            {
+                                newResArray.Add(newRes);
+                            }
                         }
-                        newRes.VenueID = pVenue.VenueID;
-                        if (checkResInfo(newRes, pVenue, roomCode, pHotelCode))
-                        {
-                            newResArray.Add(newRes);
-                        }
+                    }
+                    catch (Exception er)
+                    {
+                        newResArray.RemoveRange(firstResIndex, newResArray.Count - firstResIndex);// Take none of the rooms of a booking that could not be read
+                        GarletorDB.WriteLog(er, pVenue.VenueID, GarletorDB.LogType.InternationalAPI);
                     }
                 }
             }
