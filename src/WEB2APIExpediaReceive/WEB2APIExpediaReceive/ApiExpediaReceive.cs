@@ -191,11 +191,11 @@ namespace WEB2APIExpediaReceive
                                                         newInd++;
                                                         if (olderResList != null)
                                                             olderResList.RemoveAll(res => res.Row_ReservationID == innerReservation.Row_ReservationID);
-                                                        if (innerReservation.ReservationStatus.Contains("Modify"))
+                                                        if (innerReservation.ReservationStatus != null && innerReservation.ReservationStatus.Contains("Modify"))
                                                         {
                                                             Expedia.notifyExpedia(pVenue, innerReservation.WebResNumber, Expedia.BookingType.Modify, innerReservation.Row_ReservationID, innerReservation.HotelCode);
                                                         }
-                                                        else if (innerReservation.ReservationStatus.Contains("Book"))
+                                                        else if (innerReservation.ReservationStatus != null && innerReservation.ReservationStatus.Contains("Book"))
                                                         {
                                                             Expedia.notifyExpedia(pVenue, innerReservation.WebResNumber, Expedia.BookingType.Book, innerReservation.Row_ReservationID, innerReservation.HotelCode);
                                                         }
