@@ -10,9 +10,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Xml;
 using SPMS2CRS;
-using GarletorDB = SPMS2CRS.SdlDB;
-using GarletorReservation = SPMS2CRS.SdlReservation;
-using GarletorContact = SPMS2CRS.SdlContact;
 using APIVenue = SPMS2CRS.SdlVenues.APIVenue;
 using RoomInfo = SPMS2CRS.SdlRoomType.RoomInfo;
 
@@ -52,7 +49,7 @@ namespace WEB2APIExpediaReceive
             string results = string.Empty;
             if (string.IsNullOrEmpty(pHotelCode))
             {
-                GarletorDB.WriteLog("No Hotelcode sent :\nVenueID=" + pVenue.ToString() + "\n" + data, pVenue.VenueID, GarletorDB.LogType.InternationalAPI);
+                SdlDB.WriteLog("No Hotelcode sent :\nVenueID=" + pVenue.ToString() + "\n" + data, pVenue.VenueID, SdlDB.LogType.InternationalAPI);
             }
             try
             {
@@ -76,7 +73,7 @@ namespace WEB2APIExpediaReceive
                         break;
                 }
                 string logData = string.IsNullOrEmpty(pVenue.ExpediaPassword) ? data : data.Replace("password=\"" + pVenue.ExpediaPassword + "\"", "password=\"****\"");
-                GarletorDB.WriteLog(logData, pVenue.VenueID, GarletorDB.LogType.InternationalAPI);
+                SdlDB.WriteLog(logData, pVenue.VenueID, SdlDB.LogType.InternationalAPI);
                 OverrideValidation();
                 request.ContentType = "text/xml";
                 request.KeepAlive = false;
@@ -101,11 +98,11 @@ namespace WEB2APIExpediaReceive
             }
             catch (WebException wex)
             {
-                GarletorDB.APIWriteLog(pVenue.VenueID, wex, GarletorDB.LogType.InternationalAPI);
+                SdlDB.APIWriteLog(pVenue.VenueID, wex, SdlDB.LogType.InternationalAPI);
             }
             catch (Exception e)
             {
-                GarletorDB.APIWriteLog(pVenue.VenueID, e, GarletorDB.LogType.InternationalAPI);
+                SdlDB.APIWriteLog(pVenue.VenueID, e, SdlDB.LogType.InternationalAPI);
             }
             return results;
         }
@@ -151,17 +148,17 @@ namespace WEB2APIExpediaReceive
             newResArray = new ArrayList();
             XmlNodeList bookings;
             XmlDocument xmlDocument;
-            GarletorReservation newRes = null;
+            SdlReservation newRes = null;
 
             string sanitizedResponseText = responseText;
             if (responseText.Contains("Error"))
             {
-                GarletorDB.WriteLog("Error : " + responseText, pVenue.VenueID, GarletorDB.LogType.InternationalAPI);
+                SdlDB.WriteLog("Error : " + responseText, pVenue.VenueID, SdlDB.LogType.InternationalAPI);
                 return false;
             }
             else if (responseText.Replace(" ", "").Contains("<Bookings>\n</Bookings>"))
             {
-                GarletorDB.WriteLog(responseText, pVenue.VenueID, GarletorDB.LogType.InternationalAPI);
+                SdlDB.WriteLog(responseText, pVenue.VenueID, SdlDB.LogType.InternationalAPI);
                 return false;
             }
             string bookingStr = "";
@@ -211,7 +208,7 @@ namespace WEB2APIExpediaReceive
                         string bookingID = GetNodeNotNull(xmlDocument.SelectSingleNode("Booking/@id"));
                         if (string.IsNullOrEmpty(bookingID))
                         {
-                            newRes = new GarletorReservation();
+                            newRes = new SdlReservation();
                             string sendError = "";
                             string additionalText = "";
                             if (string.IsNullOrEmpty(bookingID))
@@ -228,7 +225,7 @@ namespace WEB2APIExpediaReceive
                         {
                             try
                             {
-                                newRes = new GarletorReservation();
+                                newRes = new SdlReservation();
                                 newRes.WebResNumber = bookingID;
                                 newRes.HotelCode = pHotelCode;
                                 newRes.ReservationStatus = bookingType;
@@ -236,14 +233,14 @@ namespace WEB2APIExpediaReceive
                             }
                             catch (Exception err)
                             {
-                                GarletorDB.WriteLog("Could not load cancelled reservation! " + err.Message, pVenue.VenueID, GarletorDB.LogType.InternationalAPI);
+                                SdlDB.WriteLog("Could not load cancelled reservation! " + err.Message, pVenue.VenueID, SdlDB.LogType.InternationalAPI);
                             }
                             continue;
                         }
                         for (int i = 0; i < roomStays; i++)
                         {
-                            newRes = new GarletorReservation();
-                            newRes.addContact(new GarletorContact());
+                            newRes = new SdlReservation();
+                            newRes.addContact(new SdlContact());
                             newRes.HotelCode = pHotelCode;
                             newRes.WebResNumber = bookingID;
                             newRes.ReservationStatus = bookingType;
@@ -272,7 +269,7 @@ namespace WEB2APIExpediaReceive
                                 sendUndownloadable(pVenue, newRes.WebResNumber, additionalText, pHotelCode);
                                 continue;
                             }
-                            newRes.ChannelID = (int)GarletorDB.ChannelID.Expedia;
+                            newRes.ChannelID = (int)SdlDB.ChannelID.Expedia;
                             for (int r = 0; r < pRoomInfos.Count; r++)
                             {
                                 if (pRoomInfos[r].HotelCode == pHotelCode && pRoomInfos[r].RoomCode == roomCode)
@@ -293,7 +290,7 @@ namespace WEB2APIExpediaReceive
                             {
                                 if (!string.IsNullOrEmpty(ratePlanID))
                                 {
-                                    newRes.RateNameID = SdhRate.getRateNameID(pVenue.VenueID, ratePlanID, newRes.ProductTypeID, GarletorDB.ChannelID.Expedia);
+                                    newRes.RateNameID = SdhRate.getRateNameID(pVenue.VenueID, ratePlanID, newRes.ProductTypeID, SdlDB.ChannelID.Expedia);
                                 }
                                 if (newRes.RateNameID > 0)
                                 {
@@ -302,7 +299,7 @@ namespace WEB2APIExpediaReceive
                             }
                             catch (Exception err)
                             {
-                                GarletorDB.APIWriteLog(pVenue.VenueID, err, GarletorDB.LogType.InternationalAPI);
+                                SdlDB.APIWriteLog(pVenue.VenueID, err, SdlDB.LogType.InternationalAPI);
                             }
 
                             for (int x = 0; x < numNights; x++)
@@ -328,7 +325,7 @@ namespace WEB2APIExpediaReceive
                             }
                             catch (Exception err)
                             {
-                                GarletorDB.APIWriteLog(pVenue.VenueID, err, GarletorDB.LogType.InternationalAPI);
+                                SdlDB.APIWriteLog(pVenue.VenueID, err, SdlDB.LogType.InternationalAPI);
                             }
 
                             newRes.Remarks = "";
@@ -389,7 +386,7 @@ namespace WEB2APIExpediaReceive
                             }
                             catch (Exception err)
                             {
-                                GarletorDB.APIWriteLog(pVenue.VenueID, err, GarletorDB.LogType.InternationalAPI);
+                                SdlDB.APIWriteLog(pVenue.VenueID, err, SdlDB.LogType.InternationalAPI);
                             }
 
                             if (xmlDocument.SelectNodes("Booking/PrimaryGuest/Name/@givenName") != null)
@@ -401,7 +398,7 @@ namespace WEB2APIExpediaReceive
                             {
                                 newRes.Contacts[0].LastName = GetNodeNotNull(xmlDocument.SelectSingleNode("Booking/PrimaryGuest/Name/@surname"));
                             }
-                            newRes.Contacts[0].LastName = GarletorReservation.SetLastName(newRes.Contacts[0].FirstName, newRes.Contacts[0].LastName);
+                            newRes.Contacts[0].LastName = SdlReservation.SetLastName(newRes.Contacts[0].FirstName, newRes.Contacts[0].LastName);
                             newRes.Contacts[0].Cell = "";
                             if (xmlDocument.SelectNodes("Booking/PrimaryGuest/Phone/@countryCode") != null)
                             {
@@ -438,17 +435,17 @@ namespace WEB2APIExpediaReceive
                     catch (Exception er)
                     {
                         newResArray.RemoveRange(firstResIndex, newResArray.Count - firstResIndex);// Take none of the rooms of a booking that could not be read
-                        GarletorDB.WriteLog(er, pVenue.VenueID, GarletorDB.LogType.InternationalAPI);
+                        SdlDB.WriteLog(er, pVenue.VenueID, SdlDB.LogType.InternationalAPI);
                     }
                 }
             }
             catch (Exception er)
             {
-                GarletorDB.WriteLog(er, pVenue.VenueID, GarletorDB.LogType.InternationalAPI);
+                SdlDB.WriteLog(er, pVenue.VenueID, SdlDB.LogType.InternationalAPI);
             }
             finally
             {
-                GarletorDB.WriteLog(sanitizedResponseText, pVenue.VenueID, GarletorDB.LogType.InternationalAPI);
+                SdlDB.WriteLog(sanitizedResponseText, pVenue.VenueID, SdlDB.LogType.InternationalAPI);
             }
             return newResArray != null && newResArray.Count > 0;
         }
@@ -494,7 +491,7 @@ namespace WEB2APIExpediaReceive
             doWebRequest(pVenue, strBuilder.ToString(), RequestType.BookingConfirmation, pHotelCode);
         }
 
-        private static bool checkResInfo(GarletorReservation pRes, APIVenue pVenue, string pExpediaRoomCode, string pHotelCode)
+        private static bool checkResInfo(SdlReservation pRes, APIVenue pVenue, string pExpediaRoomCode, string pHotelCode)
         {
             try
             {
@@ -537,7 +534,7 @@ namespace WEB2APIExpediaReceive
                 }
                 if (hasProblem)
                 {
-                    if (string.IsNullOrEmpty(pRes.WebResNumber) || !GarletorReservation.IsUndownloadable(pRes.WebResNumber))
+                    if (string.IsNullOrEmpty(pRes.WebResNumber) || !SdlReservation.IsUndownloadable(pRes.WebResNumber))
                     {
                         string body = "\n\nLO # : " + pRes.VenueID.ToString();
                         body += "\nHotel Code : " + pHotelCode;
@@ -558,7 +555,7 @@ namespace WEB2APIExpediaReceive
             }
             catch (Exception er)
             {
-                GarletorDB.APIWriteLog(pVenue.VenueID, er, GarletorDB.LogType.InternationalAPI);
+                SdlDB.APIWriteLog(pVenue.VenueID, er, SdlDB.LogType.InternationalAPI);
             }
             return true;
         }
@@ -577,7 +574,7 @@ namespace WEB2APIExpediaReceive
                 strBdr.Append(pBody);
                 strBdr.Replace("\n", "\r\n");
 
-                MailAddress to = new MailAddress(GarletorDB.APIEmail);
+                MailAddress to = new MailAddress(SdlDB.APIEmail);
                 MailMessage message = new MailMessage(new MailAddress("support@helpdesk.example"), to);
                 try
                 {
@@ -588,7 +585,7 @@ namespace WEB2APIExpediaReceive
                 }
                 catch (Exception err)
                 {
-                    GarletorDB.APIWriteLog(pVenue.VenueID, err, GarletorDB.LogType.InternationalAPI);
+                    SdlDB.APIWriteLog(pVenue.VenueID, err, SdlDB.LogType.InternationalAPI);
                 }
 
                 message.CC.Add("hothelp@expedia.com");
@@ -598,13 +595,13 @@ namespace WEB2APIExpediaReceive
                 message.IsBodyHtml = false;
 
                 SmtpClient client = new SmtpClient();
-                client.Host = GarletorDB.APIHost;
-                client.Credentials = new NetworkCredential(GarletorDB.APIUser, GarletorDB.APIPass);
+                client.Host = SdlDB.APIHost;
+                client.Credentials = new NetworkCredential(SdlDB.APIUser, SdlDB.APIPass);
                 client.Send(message);
             }
             catch (Exception err)
             {
-                GarletorDB.APIWriteLog(pVenue.VenueID, err, GarletorDB.LogType.InternationalAPI);
+                SdlDB.APIWriteLog(pVenue.VenueID, err, SdlDB.LogType.InternationalAPI);
             }
         }
 
