@@ -283,8 +283,7 @@ namespace WEB2APIExpediaReceive
                             newRes.DateDeparture = DateTime.ParseExact(GetNodeNotNull(listXmlDocument.SelectSingleNode("RoomStay/StayDate/@departure")), "yyyy-MM-dd", null);
                             int numNights = (newRes.DateDeparture - newRes.DateArrival).Days;
 
-                            XmlNodeList nodes = listXmlDocument.SelectNodes("RoomStay/PerDayRates/PerDayRate");
-                            XmlNodeList perDayRates = nodes;
+                            XmlNodeList perDayRates = listXmlDocument.SelectNodes("RoomStay/PerDayRates/PerDayRate");
                             SdhRate.RateValues[] rateValues = null;
                             try
                             {
